@@ -16,7 +16,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Web;
 using System.Diagnostics.SymbolStore;
-using static rF2SharedMemory.rFactor2Data;
+using rFactor2Data = rF2SharedMemory.rFactor2Data;
 using System.Media;
 using static DataInterpreter.PitTimeCalculator;
 
@@ -241,7 +241,7 @@ namespace DataInterpreter
 
             Color backgroundColor;
 
-            using (Brush backgroundBrush = new SolidBrush(Color.Lime))
+            using (Brush backgroundBrush = new SolidBrush(BackColor))
             {
                 g.FillRectangle(backgroundBrush, 0, 0, this.Width, this.Height);
             }

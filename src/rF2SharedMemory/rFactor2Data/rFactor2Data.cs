@@ -281,4 +281,41 @@ namespace rF2SharedMemory.rFactor2Data
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 128)]
         public rF2VehicleTelemetryAdapted[] mVehiclesAdapted;
     };
+
+    // Named only by fields of buffers that this program never reads, so they carry no members.
+    public struct rF2Vec3 { }
+    public struct rF2TrackRules { }
+    public struct rF2TrackRulesAction { }
+    public struct rF2TrackRulesParticipant { }
+    public struct rF2VehScoringCapture { }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct rF2ScoringInfoAdapted
+    {
+        public double mLapDist;
+        public int mNumVehicles;
+    }
+
+    /// <summary>
+    /// Names are plain strings in the hub's JSON; mInPits is 1 while the car is in the pit lane.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct rF2VehicleScoringAdapted
+    {
+        public int mID;
+        public string mDriverName;
+        public string mVehicleName;
+        public double mLapDist;
+        public byte mPlace;
+        public double mBestLapTime;
+        public byte mInPits;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct rF2VehicleTelemetryAdapted
+    {
+        public int mID;
+        public int mLapNumber;
+        public double mFuel;
+    }
 }
