@@ -163,6 +163,11 @@ namespace DataInterpreter.Tests
                 var drivers = (List<CircleOfDoomView.DriverInfo>)typeof(CircleOfDoomView)
                     .GetField("driverInfos", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
                 Assert.Equal(new[] { Color.Green, ColorTranslator.FromHtml("#DC0000"), Color.Green }.Select(c => c.ToArgb()), drivers.Select(d => d.Color.ToArgb()));
+                using (var picture = new Bitmap(view.Width, view.Height))
+                {
+                    view.Invoke((Action)(() => view.DrawToBitmap(picture, new Rectangle(Point.Empty, picture.Size))));
+                    Assert.Equal(Color.Black.ToArgb(), picture.GetPixel(20, view.Height / 2).ToArgb());
+                }
 
                 view.Invoke((Action)(() => list.SelectedIndex = 1));
                 Receive("ReadReceivedVehicleyDataForCOD", TwoCarsLater);
