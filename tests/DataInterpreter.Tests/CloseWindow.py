@@ -1,6 +1,5 @@
 # Test helper: asks the "Circle of Doom" window to close, as a window manager's close button
-# does (WM_DELETE_WINDOW); exits 1 while no such window is mapped yet.
-import sys
+# does (WM_DELETE_WINDOW).
 from Xlib import display, X, protocol
 
 d = display.Display()
@@ -9,4 +8,3 @@ for w in windows:
     w.send_event(protocol.event.ClientMessage(window=w, client_type=d.intern_atom('WM_PROTOCOLS'),
                                               data=(32, [d.intern_atom('WM_DELETE_WINDOW'), X.CurrentTime, 0, 0, 0])))
 d.flush()
-sys.exit(0 if windows else 1)

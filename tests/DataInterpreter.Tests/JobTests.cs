@@ -77,15 +77,12 @@ namespace DataInterpreter.Tests
                 try
                 {
                     Assert.True(SpinWait.SpinUntil(() => { lock (output) return output.ToString().Split('\n').Count(l => l.StartsWith("Fehler beim Starten der Verbindung")) == 3; }, 60000), output.ToString());
+                    // Asks again until the program ends: a window of that name may not be the program's yet.
                     Assert.True(SpinWait.SpinUntil(() =>
                     {
-                        using (Process close = Process.Start("/usr/bin/python3", "CloseWindow.py"))
-                        {
-                            close.WaitForExit();
-                            return close.ExitCode == 0;
-                        }
-                    }, 30000));
-                    Assert.True(program.WaitForExit(15000));
+                        Process.Start("/usr/bin/python3", "CloseWindow.py").WaitForExit();
+                        return program.WaitForExit(1000);
+                    }, 60000));
                     Assert.Equal(0, program.ExitCode);
                     Assert.StartsWith("Version: ", output.ToString());
                     Assert.Contains(" - 27.04.2025", output.ToString());
