@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -89,8 +90,8 @@ namespace DataInterpreter
                 //Read AppConfig
                 Program.DatabaseSettings appSettings = Program.LoadConfiguration();
                 this.CODLineWidth = Convert.ToInt16(appSettings.CODLineWidth);
-                this.pitstopDelta = Convert.ToInt16(appSettings.PitstopDeltaTime);
-                this.pitstopDeltaWindow = Convert.ToInt16(appSettings.PitstopDeltaTimeWindow);
+                this.pitstopDelta = Convert.ToSingle(appSettings.PitstopDeltaTime, CultureInfo.InvariantCulture);
+                this.pitstopDeltaWindow = Convert.ToSingle(appSettings.PitstopDeltaTimeWindow, CultureInfo.InvariantCulture);
                 this.driverListBox.Font = new Font(driverListBox.Font.FontFamily, Convert.ToInt16(appSettings.DriverListFontSize));
                 this.driverNameDistanceToCOD = Convert.ToInt16(appSettings.DriverNameDistanceToCOD);
 

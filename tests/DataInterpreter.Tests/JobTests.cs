@@ -57,12 +57,18 @@ namespace DataInterpreter.Tests
             return Query($"SELECT GROUP_CONCAT(CONCAT(VehicleID, ':', InPits) ORDER BY ID) FROM {table} WHERE VehicleID > 900");
         }
 
+        static string FolderWithSettings(Func<string, string> change)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            File.WriteAllText(Path.Combine(folder, "appsettings.json"), change(File.ReadAllText("appsettings.json")));
+            File.Copy("teamlist.json", Path.Combine(folder, "teamlist.json"));
+            return folder;
+        }
+
         [Fact]
         public void StartOpensWindowEvenWithoutHubAndClosingEndsProcess()
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            File.WriteAllText(Path.Combine(folder, "appsettings.json"), File.ReadAllText("appsettings.json").Replace("127.0.0.1:5000", "127.0.0.1:1"));
-            File.Copy("teamlist.json", Path.Combine(folder, "teamlist.json"));
+            string folder = FolderWithSettings(text => text.Replace("127.0.0.1:5000", "127.0.0.1:1"));
             var start = new ProcessStartInfo("mono", '"' + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataInterpreter.exe") + '"')
             {
                 WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true
@@ -143,14 +149,19 @@ namespace DataInterpreter.Tests
         public async Task OverlayListsCarsByPlaceInTeamColoursAndKeepsSelection()
         {
             var shown = new TaskCompletionSource<CircleOfDoomView>();
+            string testFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = FolderWithSettings(text => text.Replace(@"""24""", @"""24.5""").Replace(@"""2""", @"""2.5"""));
             _ = Task.Run(() =>
             {
                 CircleOfDoomView window = CircleOfDoomView.Instance;
                 window.Shown += (s, e) => shown.SetResult(window);
                 Application.Run(window);
             });
-            Assert.Same(shown.Task, await Task.WhenAny(shown.Task, Task.Delay(30000)));
+            Task opened = await Task.WhenAny(shown.Task, Task.Delay(30000));
+            Environment.CurrentDirectory = testFolder;
+            Assert.Same(shown.Task, opened);
             CircleOfDoomView view = await shown.Task;
+            Assert.Equal(new[] { 24.5f, 2.5f }, new[] { view.pitstopDelta, view.pitstopDeltaWindow });
             ListBox list = view.Controls.OfType<ListBox>().Single();
             Func<string[]> items = () => (string[])view.Invoke((Func<string[]>)(() => list.Items.Cast<object>().Select(i => i.ToString()).ToArray()));
             try
