@@ -484,6 +484,9 @@ namespace DataInterpreter
             DrawTextWithOutline(g, driverName, driverNameFont, driverNameX, driverNameY);
             DrawTextWithOutline(g, placeText, placeFont, placeX, placeY);
             DrawTextWithOutline(g, deltaText, deltaFont, deltaX, deltaY);
+            driverNameFont.Dispose();
+            deltaFont.Dispose();
+            placeFont.Dispose();
         }
 
         private void DrawTextWithOutline(Graphics g, string text, Font font, float x, float y)
@@ -566,6 +569,11 @@ namespace DataInterpreter
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                codFontStandard?.Dispose();
+                codFontSelected?.Dispose();
             }
             base.Dispose(disposing);
         }
