@@ -1,25 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Windows.Forms;
 using System.Drawing;
-using rF2SharedMemory;
-using MySql.Data;
-using MySql.Data.MySqlClient;
-using System.CodeDom.Compiler;
-using System.CodeDom;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json;
-using System.Web;
-using System.Diagnostics.SymbolStore;
 using rFactor2Data = rF2SharedMemory.rFactor2Data;
-using System.Media;
-using static DataInterpreter.PitTimeCalculator;
 
 namespace DataInterpreter
 {

@@ -8,13 +8,9 @@
  */
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.SignalR.Client;
-using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using rF2SharedMemory;
 using rF2SharedMemory.rFactor2Data;
 using System.Threading;
 using System.Windows.Forms;

@@ -5,7 +5,6 @@
  * marks the version counters and other fields to leave out of JSON. The adapted scoring and
  * telemetry types are what Program deserializes for each hub message.
  */
-using rF2SharedMemory;
 using System;
 using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
