@@ -384,10 +384,6 @@ namespace DataInterpreter
                 float rearDriverXWindow = centerX + radius * (float)Math.Cos(positionRadiansWindow - Math.PI / 2);
                 float rearDriverYWindow = centerY + radius * (float)Math.Sin(positionRadiansWindow - Math.PI / 2);
 
-                float distance = (float)Math.Sqrt(Math.Pow(rearDriverXWindow - rearDriverX, 2) + Math.Pow(rearDriverYWindow - rearDriverY, 2));
-
-                int estimatdeTime = (int)(distance / 10);
-
                 using (Pen pen = new Pen(driver.Color, 2))
                 {
                     float factor = radius + CODLineWidth;  // Draw larger circle that goes outside of the COD circle
@@ -516,7 +512,7 @@ namespace DataInterpreter
 
         private Color GetTeamColor(string teamName)
         {
-            string colorByName = (FindColorByPartialName(teamName));
+            string colorByName = FindColorByPartialName(teamName);
 
             //Return the Teamcolor if it is included else green
             Color htmlBackColor = ColorTranslator.FromHtml(colorByName);
