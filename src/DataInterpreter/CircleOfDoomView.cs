@@ -102,7 +102,7 @@ namespace DataInterpreter
                     this.BackColor = Color.Black;
                 }
                 
-                //All driver green circles will be initially drawn
+                //Circle and drivers are drawn on each paint
                 this.Paint += CircleOfDoomView_Paint;
             }
             catch 
@@ -138,7 +138,7 @@ namespace DataInterpreter
             }
         }
         /// <summary>
-        /// Function called at each Iteration of ParseBitmap
+        /// Called with each scoring message of the overlay connection
         /// </summary>
         public void DrawCircleOfDoom(rFactor2Data.rF2ScoringAdapted vehicleData)
         {
