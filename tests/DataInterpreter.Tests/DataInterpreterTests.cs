@@ -1,7 +1,7 @@
 /*
- * One test a job of shared/JOBS.md, through the program's own code: the hub handlers of Program
- * are called as the hub connections call them, the window runs its own message loop, and the
- * start and close run the built program. Needs MariaDB set up as README.md says, and an X display.
+ * Tests through the program's own code: the hub handlers of Program are called as the hub
+ * connections call them, the window runs its own message loop, and the start and close run the
+ * built program. Needs MariaDB set up as README.md says, and an X display.
  */
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ using static DataAnalyser.DatabaseHandler;
 
 namespace DataInterpreter.Tests
 {
-    public class JobTests
+    public class DataInterpreterTests
     {
         const string ThreeCars = @"{""mScoringInfoAdapted"":{""mLapDist"":5000,""mNumVehicles"":3},""mVehiclesAdapted"":[
             {""mID"":901,""mDriverName"":""Max Mustermann"",""mVehicleName"":""Ferrari 499P #50"",""mLapDist"":1200,""mPlace"":2,""mBestLapTime"":100.5,""mInPits"":1},
