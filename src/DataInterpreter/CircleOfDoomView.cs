@@ -244,7 +244,7 @@ namespace DataInterpreter
                 backgroundColor = Color.Black;
             }
             float borderWidth1Black = 1f;
-            float borderWidth2White = 1f;
+            float borderWidth2Black = 1f;
             float innerInset = 5f;
 
 
@@ -268,20 +268,20 @@ namespace DataInterpreter
                 g.FillEllipse(centerBrush, centerX - innerRadius, centerY - innerRadius, innerRadius * 2, innerRadius * 2);
             }
 
-            using (Pen pen2 = new Pen(Color.Black, borderWidth2White))
+            using (Pen pen2 = new Pen(Color.Black, borderWidth2Black))
             {
                 g.DrawEllipse(pen2, centerX - innerRadius, centerY - innerRadius, innerRadius * 2, innerRadius * 2);
             }
 
             // Draw the vertical line at the top in light gray
-            using (Pen whitePen = new Pen(Color.LightGray, 5))
+            using (Pen lightGrayPen = new Pen(Color.LightGray, 5))
             {
                 float startX = centerX;
                 float startY = centerY - codRadius - (CODLineWidth);
                 float endX = centerX;
                 float endY = centerY - codRadius + (CODLineWidth * 0.5f);
 
-                g.DrawLine(whitePen, startX, startY, endX, endY);
+                g.DrawLine(lightGrayPen, startX, startY, endX, endY);
             }
         }
         private void DrawAllDrivers(Graphics g)
@@ -290,7 +290,7 @@ namespace DataInterpreter
             float centerY = CalculateCenterY;
             float codRadius = Math.Min(centerX, centerY) * CircleDimensionMulti;
 
-            float codInnerRadius = codRadius + CODLineWidth * 0.5f;
+            float codOuterRadius = codRadius + CODLineWidth * 0.5f;
             float codLineInset = CODLineWidth * -0.65f;
             // Draw each driver on the circle
             foreach (DriverInfo driver in driverInfos)
@@ -307,8 +307,8 @@ namespace DataInterpreter
 
                 using (var pen = new Pen(lineColor, driverLineWidth))
                 {
-                    float driverLineStartX = centerX + codInnerRadius * (float)Math.Cos(currentAngle - Math.PI / 2);
-                    float driverLineStartY = centerY + codInnerRadius * (float)Math.Sin(currentAngle - Math.PI / 2);
+                    float driverLineStartX = centerX + codOuterRadius * (float)Math.Cos(currentAngle - Math.PI / 2);
+                    float driverLineStartY = centerY + codOuterRadius * (float)Math.Sin(currentAngle - Math.PI / 2);
                     float driverLineEndX = driverLineStartX + codLineInset * (float)Math.Cos(currentAngle - Math.PI / 2);
                     float driverLineEndY = driverLineStartY + codLineInset * (float)Math.Sin(currentAngle - Math.PI / 2);
                     g.DrawLine(pen, driverLineStartX, driverLineStartY, driverLineEndX, driverLineEndY);
